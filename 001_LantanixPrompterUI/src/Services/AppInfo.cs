@@ -1,0 +1,32 @@
+using System;
+using System.Reflection;
+
+namespace Lantanix.Prompter.UI.Services;
+
+/// <summary>
+/// Version number shown to the user.
+/// </summary>
+public static class AppInfo
+{
+    /// <summary>
+    /// The informational version without the build metadata after '+', or
+    /// Major.Minor.Build of the assembly version.
+    /// </summary>
+    private static string ReadVersion()
+    {
+        Assembly assembly = typeof(AppInfo).Assembly;
+
+        if (assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion is { Length: > 0 } info)
+        {
+            int suffix = info.IndexOf('+');
+
+            return suffix > 0 ? info.Substring(0, suffix) : info;
+        }
+
+        Version? version = assembly.GetName().Version;
+
+        return version is null ? "" : $"{version.Major}.{version.Minor}.{version.Build}";
+    }
+
+    public static string Version { get; } = ReadVersion();
+}

@@ -7,7 +7,7 @@ namespace Lantanix.Prompter.Core.Interfaces
     /// <summary>
     /// Interface for integration service
     /// </summary>
-    public interface IIntegrationService
+    public partial interface IIntegrationService
     {
         /// <summary>
         /// Current session ID

@@ -10,7 +10,7 @@ namespace Lantanix.Prompter.Core.Interfaces
     /// Integration service — TCP-сервер для керування програмою з інших програм
     /// (OBS, Stream Deck тощо).
     /// </summary>
-    public interface IIntegrationService
+    public partial interface IIntegrationService
     {
         /// <summary>
         /// Gets a value indicating whether TCP server is running.

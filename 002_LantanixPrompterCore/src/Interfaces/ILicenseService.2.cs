@@ -6,7 +6,7 @@ namespace Lantanix.Prompter.Core.Interfaces
     /// <summary>
     /// Service for license management
     /// </summary>
-    public interface ILicenseService
+    public partial interface ILicenseService
     {
         /// <summary>
         /// Get current license info
@@ -19,16 +19,6 @@ namespace Lantanix.Prompter.Core.Interfaces
         bool ValidateLicense();
 
         /// <summary>
-        /// Activate app with license code
-        /// </summary>
-        ActivationResult Activate(string code);
-
-        /// <summary>
-        /// Deactivate and return to trial mode
-        /// </summary>
-        void Deactivate();
-
-        /// <summary>
         /// Time remaining in trial (total)
         /// </summary>
         TimeSpan? TrialTimeRemaining { get; }
@@ -37,16 +27,6 @@ namespace Lantanix.Prompter.Core.Interfaces
         /// Time remaining in current session
         /// </summary>
         TimeSpan? SessionTimeRemaining { get; }
-
-        /// <summary>
-        /// Whether running in trial mode
-        /// </summary>
-        bool IsTrial { get; }
-
-        /// <summary>
-        /// Whether running in activated license mode
-        /// </summary>
-        bool IsActivated { get; }
 
         /// <summary>
         /// Whether trial is expired
@@ -62,15 +42,5 @@ namespace Lantanix.Prompter.Core.Interfaces
         /// Stop trial session tracking
         /// </summary>
         void StopTrialSession();
-
-        /// <summary>
-        /// Session expiration event
-        /// </summary>
-        event EventHandler<TrialExpiredEventArgs> TrialExpired;
-
-        /// <summary>
-        /// Session warning event
-        /// </summary>
-        event EventHandler<TrialWarningEventArgs> TrialWarning;
     }
 }

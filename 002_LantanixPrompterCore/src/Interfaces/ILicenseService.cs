@@ -7,7 +7,7 @@ namespace Lantanix.Prompter.Core.Interfaces
     /// <summary>
     /// Interface for license management service.
     /// </summary>
-    public interface ILicenseService
+    public partial interface ILicenseService
     {
         /// <summary>
         /// Gets the current license type.

@@ -135,7 +135,7 @@ namespace Lantanix.Prompter.Core.Services.Implementations
         {
             Stop();
             CurrentValue = TimeSpan.Zero;
-            ColorState = TimerColorState.Normal;
+            ColorState = _lastColorState = TimerColorState.Normal;
             Tick?.Invoke(this, CurrentValue);
         }
 

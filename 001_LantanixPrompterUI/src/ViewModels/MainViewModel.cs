@@ -170,10 +170,10 @@ namespace Lantanix.Prompter.UI.ViewModels
                     case HotkeyAction.ScrollDown:
                         Prompter.ScrollDownCommand.Execute(null);
                         break;
-                    case HotkeyAction.PreviousBlock:
+                    case HotkeyAction.BlockUp:
                         Prompter.PreviousBlockCommand.Execute(null);
                         break;
-                    case HotkeyAction.NextBlock:
+                    case HotkeyAction.BlockDown:
                         Prompter.NextBlockCommand.Execute(null);
                         break;
                     case HotkeyAction.GoToStart:
@@ -193,7 +193,7 @@ namespace Lantanix.Prompter.UI.ViewModels
                         break;
                     // Only minimises an existing output window; with none open the hotkey does
                     // nothing.
-                    case HotkeyAction.ToggleOutputWindow:
+                    case HotkeyAction.MinimizeOutput:
                         if (_outputWindow != null)
                         {
                             _outputWindow.WindowState = System.Windows.WindowState.Minimized;

@@ -65,6 +65,12 @@ public partial class OutputWindowViewModel : ViewModelBase
     [ObservableProperty]
     private int _messageDisplaySeconds = 5;
 
+    /// <summary>
+    /// Aspect ratio chosen in the display settings, read when the output window lays out
+    /// (Auto fills the screen)
+    /// </summary>
+    public AspectRatio AspectRatio => _settingsService.Load().Display.AspectRatio;
+
     private DispatcherTimer? _clockTimer;
     private DispatcherTimer? _messageTimer;
 
@@ -116,7 +122,7 @@ public partial class OutputWindowViewModel : ViewModelBase
 
             // Show the time of day while the timer is idle in this mode
             if (CurrentMode == AppMode.Timer && !_timerService.IsRunning
-                && _timerService.Mode == Core.Enums.TimerMode.CountToEvent)
+                && _timerService.Mode == Core.Enums.TimerMode.CurrentTime)
             {
                 UpdateTimerValue(DateTime.Now.TimeOfDay);
             }

@@ -23,6 +23,34 @@ namespace Lantanix.Prompter.UI.Views
 
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
+            SizeChanged += (_, _) => ApplyAspectRatio();
+        }
+
+        /// <summary>
+        /// Auto fills the screen; a fixed ratio gives the content the largest centred box of
+        /// that shape.
+        /// </summary>
+        private void ApplyAspectRatio()
+        {
+            if (Content is not FrameworkElement root) return;
+
+            double ratio = _viewModel.AspectRatio switch
+            {
+                AspectRatio.Ratio16x9 => 16.0 / 9.0,
+                AspectRatio.Ratio4x3 => 4.0 / 3.0,
+                AspectRatio.Ratio21x9 => 21.0 / 9.0,
+                _ => 0
+            };
+            // The window's content presenter spans the client area, whatever the window chrome.
+            var slot = VisualTreeHelper.GetParent(root) as FrameworkElement ?? this;
+            if (ratio <= 0 || slot.ActualWidth <= 0 || slot.ActualHeight <= 0)
+            {
+                root.Width = root.Height = double.NaN;
+                return;
+            }
+
+            root.Width = Math.Min(slot.ActualWidth, slot.ActualHeight * ratio);
+            root.Height = root.Width / ratio;
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)

@@ -128,7 +128,7 @@ public partial class PrompterView : UserControl
         if (DataContext is not PrompterViewModel vm) return;
 
         // Update scroll position
-        if (vm.State == ScrollState.Playing)
+        if (vm.State == ScrollState.Running)
         {
             vm.UpdateScroll();
         }

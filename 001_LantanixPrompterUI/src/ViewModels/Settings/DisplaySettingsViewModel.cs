@@ -30,10 +30,10 @@ public partial class DisplaySettingsViewModel : ViewModelBase
 
     public ObservableCollection<AspectRatio> AvailableAspectRatios { get; } =
     [
-        AspectRatio.SixteenNine,
-        AspectRatio.NineSixteen,
-        AspectRatio.FourThree,
-        AspectRatio.Free
+        AspectRatio.Auto,
+        AspectRatio.Ratio16x9,
+        AspectRatio.Ratio4x3,
+        AspectRatio.Ratio21x9
     ];
 
     public DisplaySettingsViewModel(ISettingsService settingsService, IMonitorService monitorService)

@@ -21,10 +21,10 @@ public partial class HotkeySettingsViewModel : ViewModelBase
     [ObservableProperty]
     private bool _enableGlobalHotkeys;
 
-    public ObservableCollection<HotkeyItem> HotkeyItems { get; } = [];
+    public ObservableCollection<HotkeyBindingItem> HotkeyItems { get; } = [];
 
     [ObservableProperty]
-    private HotkeyItem? _selectedItem;
+    private HotkeyBindingItem? _selectedItem;
 
     [ObservableProperty]
     private bool _isRecording;
@@ -56,7 +56,7 @@ public partial class HotkeySettingsViewModel : ViewModelBase
         {
             var binding = bindings.ContainsKey(action) ? bindings[action] : new HotkeyBinding();
 
-            HotkeyItems.Add(new HotkeyItem
+            HotkeyItems.Add(new HotkeyBindingItem
             {
                 Action = action,
                 ActionName = GetActionDisplayName(action),
@@ -70,30 +70,31 @@ public partial class HotkeySettingsViewModel : ViewModelBase
     {
         return action switch
         {
-            HotkeyAction.StartPauseToggle => "Старт/Пауза",
+            HotkeyAction.StartPause => "Старт/Пауза",
             HotkeyAction.Stop => "Стоп",
             HotkeyAction.ScrollUp => "Прокрутка вверх",
             HotkeyAction.ScrollDown => "Прокрутка вниз",
-            HotkeyAction.PreviousBlock => "Предыдущий блок",
-            HotkeyAction.NextBlock => "Следующий блок",
-            HotkeyAction.JumpToStart => "В начало",
-            HotkeyAction.JumpToEnd => "В конец",
+            HotkeyAction.BlockUp => "Предыдущий блок",
+            HotkeyAction.BlockDown => "Следующий блок",
+            HotkeyAction.GoToStart => "В начало",
+            HotkeyAction.GoToEnd => "В конец",
             HotkeyAction.SendMessage => "Отправить сообщение",
-            HotkeyAction.ViewerOnlineToggle => "Вкл/Выкл В ЭФИРЕ",
-            HotkeyAction.SubscribeToggle => "Вкл/Выкл Телефон",
-            HotkeyAction.MinimizeViewer => "Свернуть окно вывода",
-            HotkeyAction.SpeedUp => "Увеличить скорость",
-            HotkeyAction.SpeedDown => "Уменьшить скорость",
+            HotkeyAction.ToggleOnAir => "Вкл/Выкл В ЭФИРЕ",
+            HotkeyAction.TogglePhone => "Вкл/Выкл Телефон",
+            HotkeyAction.MinimizeOutput => "Свернуть окно вывода",
+            HotkeyAction.IncreaseSpeed => "Увеличить скорость",
+            HotkeyAction.DecreaseSpeed => "Уменьшить скорость",
             _ => action.ToString()
         };
     }
 
     [RelayCommand]
-    private void StartRecording(HotkeyItem item)
+    private void StartRecording(HotkeyBindingItem item)
     {
         if (item == null) return;
 
         SelectedItem = item;
+        item.IsRecording = true;
 
         IsRecording = true;
         RecordingText = "Нажмите клавишу...";
@@ -105,6 +106,7 @@ public partial class HotkeySettingsViewModel : ViewModelBase
 
         SelectedItem.Key = key;
         SelectedItem.Modifiers = modifiers;
+        SelectedItem.IsRecording = false;
 
         // Register the new hotkey
         _hotkeyService.RegisterHotkey(SelectedItem.Action, key, modifiers);
@@ -117,13 +119,14 @@ public partial class HotkeySettingsViewModel : ViewModelBase
     [RelayCommand]
     private void CancelRecording()
     {
+        if (SelectedItem != null) SelectedItem.IsRecording = false;
         IsRecording = false;
         RecordingText = "";
         SelectedItem = null;
     }
 
     [RelayCommand]
-    private void ClearHotkey(HotkeyItem item)
+    private void ClearHotkey(HotkeyBindingItem item)
     {
         if (item == null) return;
 

@@ -93,6 +93,7 @@ public partial class HotkeySettingsViewModel : ViewModelBase
     {
         if (item == null) return;
 
+        if (SelectedItem != null) SelectedItem.IsRecording = false;
         SelectedItem = item;
         item.IsRecording = true;
 

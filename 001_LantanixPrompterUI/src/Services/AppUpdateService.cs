@@ -64,7 +64,7 @@ public sealed class AppUpdateService : IDisposable
 
         _telemetry = new TelemetryClient(new TelemetryOptions
         {
-            Endpoint = new Uri("https://updates.example/v1/events"),
+            Endpoint = new Uri(ObvoRioReleaseKeys.TelemetryEndpoint),
             Product = Product,
             Channel = Channel,
             Version = version.ToString(),

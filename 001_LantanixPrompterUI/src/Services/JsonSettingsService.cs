@@ -40,7 +40,9 @@ namespace Lantanix.Prompter.UI.Services
             try
             {
                 var json = File.ReadAllText(_settingsPath);
-                _cachedSettings = JsonConvert.DeserializeObject<AppSettings>(json) ?? CreateDefault();
+                // Replace: by default the saved lists would be added to the defaults (the palette doubled each start).
+                _cachedSettings = JsonConvert.DeserializeObject<AppSettings>(json,
+                    new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace }) ?? CreateDefault();
             }
             catch (Exception ex)
             {

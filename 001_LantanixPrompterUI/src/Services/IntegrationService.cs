@@ -15,20 +15,40 @@ namespace Lantanix.Prompter.UI.Services
     public class IntegrationService : IIntegrationService, IDisposable
     {
         private readonly ISettingsService _settingsService;
+        private readonly ITcpServerService _tcpServer;
         private readonly HttpClient _httpClient;
         private readonly JsonSerializerSettings _jsonSettings;
         private IntegrationSettings _settings;
         private string _sessionId;
+        private TcpServerState _currentState = new TcpServerState();
 
         public string SessionId => _sessionId;
         public bool IsEnabled => _settings?.Webhook?.IsEnabled == true && !string.IsNullOrWhiteSpace(_settings?.Webhook?.Url);
 
         public event EventHandler<IntegrationEventSentArgs> EventSent;
         public event EventHandler<IntegrationEventFailedArgs> EventFailed;
+        public event EventHandler<TcpServerState> TcpServerStateChanged;
 
-        public IntegrationService(ISettingsService settingsService)
+        public bool IsTcpServerRunning => _tcpServer.IsRunning;
+
+        /// <summary>
+        /// Setting the state sends it to every TCP client and raises TcpServerStateChanged.
+        /// </summary>
+        public TcpServerState CurrentState
+        {
+            get => _currentState;
+            set
+            {
+                _currentState = value;
+                if (value != null) _tcpServer.BroadcastState(value);
+                TcpServerStateChanged?.Invoke(this, value);
+            }
+        }
+
+        public IntegrationService(ISettingsService settingsService, ITcpServerService tcpServer)
         {
             _settingsService = settingsService;
+            _tcpServer = tcpServer;
             _httpClient = new HttpClient();
             _jsonSettings = new JsonSerializerSettings
             {
@@ -51,6 +71,18 @@ namespace Lantanix.Prompter.UI.Services
         }
 
         public void ReloadSettings() => LoadSettings();
+
+        public Task StartTcpServerAsync(int port)
+        {
+            _tcpServer.Start(port, _settings?.TcpServer?.Password);
+            return Task.CompletedTask;
+        }
+
+        public Task StopTcpServerAsync()
+        {
+            _tcpServer.Stop();
+            return Task.CompletedTask;
+        }
 
         public void StartSession()
         {
@@ -183,7 +215,7 @@ namespace Lantanix.Prompter.UI.Services
 
             var evt = CreateBaseEvent(IntegrationEventType.PrompterStarted, "prompter.started");
             evt.Prompter = prompter;
-            evt.Block = block;
+            evt.Block = CreateBlockInfo(block?.Text);
             evt.Project = _settings.Webhook.IncludeProjectName ? project : null;
 
             await SendEventAsync(evt);
@@ -195,7 +227,7 @@ namespace Lantanix.Prompter.UI.Services
 
             var evt = CreateBaseEvent(IntegrationEventType.PrompterPaused, "prompter.paused");
             evt.Prompter = prompter;
-            evt.Block = block;
+            evt.Block = CreateBlockInfo(block?.Text);
 
             await SendEventAsync(evt);
         }
@@ -216,7 +248,7 @@ namespace Lantanix.Prompter.UI.Services
 
             var evt = CreateBaseEvent(IntegrationEventType.PrompterBlockChanged, "prompter.block_changed");
             evt.Prompter = prompter;
-            evt.Block = block;
+            evt.Block = CreateBlockInfo(block?.Text);
 
             await SendEventAsync(evt);
         }

@@ -8,11 +8,13 @@
  * IsActivated and IsExpired all read the shared licence object and the machine-mismatch flag.
  */
 using System;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Lantanix.Prompter.Core.Enums;
 using Lantanix.Prompter.Core.Interfaces;
 using Lantanix.Prompter.Core.Models;
+using Newtonsoft.Json;
 
 namespace Lantanix.Prompter.UI.Services;
 
@@ -96,7 +98,7 @@ public class LicenseService : ILicenseService
         }
 
         // Повторно перевіряємо збережений активаційний код для збереженого Machine ID
-        if ((_license.IsActivated || _license.Type == LicenseType.Full) && !IsStoredActivationValid())
+        if ((_license.IsActivated || _license.Type != LicenseType.Trial) && !IsStoredActivationValid())
         {
             // The downgrade is made only in memory; nothing is saved here, so the stored record
             // keeps its old values until something else calls SaveLicense.
@@ -249,7 +251,17 @@ public class LicenseService : ILicenseService
     /// </summary>
     /// <param name="code">Активаційний код</param>
     /// <returns>Результат активації</returns>
-    public ActivationResult Activate(string code)
+    public ActivationResult Activate(string code) => Activate(code, LicenseType.Full);
+
+    /// <summary>
+    /// Активує підписку тим самим кодом, прив'язаним до Machine ID
+    /// </summary>
+    public ActivationResult ActivateSubscription(string code) => Activate(code, LicenseType.Subscription);
+
+    /// <summary>
+    /// Перевіряє код для поточного Machine ID і зберігає ліцензію заданого типу
+    /// </summary>
+    private ActivationResult Activate(string code, LicenseType type)
     {
         // Null, empty and whitespace-only input is rejected before normalisation.
         if (string.IsNullOrWhiteSpace(code))
@@ -265,7 +277,7 @@ public class LicenseService : ILicenseService
             // below, so the re-check in the next LoadLicense passes and the mismatch flag stays
             // clear.
             _license.IsActivated = true;
-            _license.Type = LicenseType.Full;
+            _license.Type = type;
             _license.ActivationCode = code;
             _license.ActivationDate = DateTime.Now;
             _license.MachineId = _hardwareIdService.GetMachineId();
@@ -282,6 +294,35 @@ public class LicenseService : ILicenseService
         }
 
         return ActivationResult.Failed("Invalid activation code", "INVALID_CODE");
+    }
+
+    /// <summary>
+    /// Записує запис ліцензії у файл JSON
+    /// </summary>
+    public void ExportBackup(string filePath)
+        => File.WriteAllText(filePath, JsonConvert.SerializeObject(_license, Formatting.Indented));
+
+    /// <summary>
+    /// Читає резервну копію і знову активує ліцензію її кодом; код іншої машини не пройде перевірку
+    /// </summary>
+    public ActivationResult ImportBackup(string filePath)
+    {
+        LicenseSettings? backup;
+        try
+        {
+            backup = JsonConvert.DeserializeObject<LicenseSettings>(File.ReadAllText(filePath));
+        }
+        catch (Exception)
+        {
+            return ActivationResult.Failed("License backup could not be read", "INVALID_BACKUP");
+        }
+
+        if (backup == null || string.IsNullOrWhiteSpace(backup.ActivationCode))
+            return ActivationResult.Failed("License backup holds no activation code", "EMPTY_CODE");
+
+        return backup.Type == LicenseType.Subscription
+            ? ActivateSubscription(backup.ActivationCode)
+            : Activate(backup.ActivationCode);
     }
 
     /// <summary>
@@ -383,6 +424,31 @@ public class LicenseService : ILicenseService
     /// Чи активований trial (обмеження)
     /// </summary>
     public bool IsTrial => _license?.Type == LicenseType.Trial || _machineMismatch;
+
+    /// <summary>
+    /// Поточний тип ліцензії: Trial, поки діють обмеження, інакше збережений тип
+    /// </summary>
+    public LicenseType CurrentLicenseType => IsTrial ? LicenseType.Trial : _license.Type;
+
+    /// <summary>
+    /// Дата закінчення для показу: немає для активованої повної версії, інакше збережена дата,
+    /// інакше для trial FirstLaunchDate + TrialDays
+    /// </summary>
+    public DateTime? ExpirationDate
+    {
+        get
+        {
+            if (IsActivated && _license.Type == LicenseType.Full)
+                return null;
+
+            return _license.ExpirationDate ?? (IsTrial ? _license.FirstLaunchDate?.AddDays(_license.TrialDays) : null);
+        }
+    }
+
+    /// <summary>
+    /// Залишок часу: поточної trial сесії, інакше trial періоду, інакше нуль
+    /// </summary>
+    public TimeSpan TimeRemaining => SessionTimeRemaining ?? TrialTimeRemaining ?? TimeSpan.Zero;
 
     /// <summary>
     /// Чи активована повна версія

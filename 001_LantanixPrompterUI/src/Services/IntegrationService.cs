@@ -190,7 +190,7 @@ namespace Lantanix.Prompter.UI.Services
             }
         }
 
-        private BlockInfo CreateBlockInfo(string text)
+        private BlockInfo CreateBlockInfo(string? text)
         {
             if (string.IsNullOrEmpty(text)) return null;
 

@@ -19,7 +19,7 @@ namespace Lantanix.Prompter.Tests.UI;
 /// The webhook as App builds it: IntegrationService over JsonSettingsService (LANTANIX_PROMPTER_DATA
 /// pointed at a temporary folder), posting to a loopback HttpListener.
 /// </summary>
-[Collection("App data")] // shares the process-wide data folder variable with the other settings tests
+[Collection(AppDataCollection.Name)]
 public class IntegrationServiceTests : IDisposable
 {
     private readonly string _data = Path.Combine(Path.GetTempPath(), "lantanix-webhook-" + Guid.NewGuid().ToString("N"));

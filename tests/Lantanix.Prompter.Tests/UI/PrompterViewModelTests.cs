@@ -17,7 +17,7 @@ namespace Lantanix.Prompter.Tests.UI;
 /// (TotalHeight, BlockOffsets, ViewportHeight) is set as the output window sets it: a line is
 /// 1000 / 10 = 100 px.
 /// </summary>
-[Collection("AppPaths")] // LANTANIX_PROMPTER_DATA is process-wide
+[Collection(AppDataCollection.Name)]
 public sealed class PrompterViewModelTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("prompter-vm-").FullName;

@@ -22,8 +22,8 @@ namespace ObvoRio.Updates
             if (_o.State == null) throw new ArgumentException("The options need a state store.", nameof(options));
             _source = new SignedWebSource(
                 _o.BaseUrl, _o.Product, _o.Channel, _o.Keys, _o.InstallId ?? "", _o.State, _o.CurrentVersion, _o.Downloader);
-            // Downgrades are allowed: a rollback reaches the feed only through
-            // the signed policy, which FeedFilter applies.
+            // Downgrades are allowed here; CheckAsync keeps one only when the
+            // signed policy asks this installation to step back.
             _manager = _o.ManagerFactory(_source, new UpdateOptions
             {
                 ExplicitChannel = _o.Channel,
@@ -45,6 +45,9 @@ namespace ObvoRio.Updates
                 ct.ThrowIfCancellationRequested();
                 await _source.LoadPolicyAsync().ConfigureAwait(false);
                 var info = await _manager.CheckForUpdatesAsync().ConfigureAwait(false);
+                if (info != null && info.IsDowngrade
+                    && !FeedFilter.RequestsDowngrade(_source.Policy, _o.InstallId, _o.CurrentVersion ?? _manager.CurrentVersion))
+                    info = null;
                 ct.ThrowIfCancellationRequested();
                 _o.State.Update(s =>
                 {

@@ -37,6 +37,20 @@ public class UpdateClientTests
     }
 
     [Theory]
+    [InlineData("", null)]
+    [InlineData(",\"rollback_to\":\"1.1.0\"", "1.1.0")]
+    public async Task CheckAsync_offers_an_older_release_only_when_the_policy_asks_for_it(string policy, string? expected)
+    {
+        using var registry = new TestRegistry();
+        registry.Publish(TestRegistry.Feed("1.0.0", "1.1.0", "1.3.0"),
+            $"{{\"issued_at\":\"{TestRegistry.Issued:O}\",\"rollout\":{{\"1.3.0\":0}}{policy}}}");
+
+        var offer = await registry.Client(installed: "1.2.0").CheckAsync();
+
+        Assert.Equal(expected, offer?.Version.ToString());
+    }
+
+    [Theory]
     [InlineData("feed for another channel")]
     [InlineData("policy served as the feed")]
     [InlineData("unknown key")]

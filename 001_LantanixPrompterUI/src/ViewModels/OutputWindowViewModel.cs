@@ -17,6 +17,7 @@ public partial class OutputWindowViewModel : ViewModelBase
     private readonly ISettingsService _settingsService;
     private readonly ITimerService _timerService;
     private readonly IIntegrationService? _integrationService;
+    private bool _isLoading = true;
 
     /// <summary>
     /// Nested ViewModel for the prompter
@@ -104,6 +105,7 @@ public partial class OutputWindowViewModel : ViewModelBase
         IsMirrored = settings.Display.IsMirrored;
         IsTimeVisible = settings.Prompter.ShowTime;
         IsTimerVisible = settings.Prompter.ShowTimer;
+        _isLoading = false;
     }
 
     /// <summary>
@@ -139,6 +141,7 @@ public partial class OutputWindowViewModel : ViewModelBase
     /// </summary>
     private void SaveSettings()
     {
+        if (_isLoading) return;
         var settings = _settingsService.Load();
         settings.Display.IsMirrored = IsMirrored;
         settings.Prompter.ShowTime = IsTimeVisible;
@@ -328,6 +331,9 @@ public partial class OutputWindowViewModel : ViewModelBase
         MirrorScaleX = value ? -1 : 1;
         SaveSettings();
     }
+
+    partial void OnIsTimeVisibleChanged(bool value) => SaveSettings();
+    partial void OnIsTimerVisibleChanged(bool value) => SaveSettings();
 
     /// <summary>
     /// Cleanup when window closes

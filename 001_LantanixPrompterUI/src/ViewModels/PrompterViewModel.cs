@@ -308,12 +308,14 @@ public partial class PrompterViewModel : ViewModelBase
     [RelayCommand]
     private void GoToEnd() => ScrollOffset = TotalHeight;
 
-    /// <summary>Moves to the block whose fragment carries this marker name.</summary>
+    /// <summary>Moves to the block of the marker with this name: as the views count blocks, one per
+    /// separator line above the marker's line.</summary>
     [RelayCommand]
     private void GoToMarker(string? markerName)
     {
-        var fragment = Fragments.FirstOrDefault(f => f.HasMarker && f.MarkerName == markerName);
-        if (fragment != null) GoToBlock(fragment.Index);
+        var marker = Markers.FirstOrDefault(m => m.Name == markerName);
+        var separator = BlockSeparator.Trim();
+        if (marker != null) GoToBlock(RawText.Split('\n').Take(marker.LineIndex).Count(line => line.Trim() == separator));
     }
 
     [RelayCommand]

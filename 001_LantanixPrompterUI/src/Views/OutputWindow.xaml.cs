@@ -84,7 +84,8 @@ namespace Lantanix.Prompter.UI.Views
                 e.PropertyName == "FontFamily" ||
                 e.PropertyName == "TextColor" ||
                 e.PropertyName == "IsBold" ||
-                e.PropertyName == "LinesCount")
+                e.PropertyName == "LinesCount" ||
+                e.PropertyName == "BlockSeparator")
             {
                 RenderText();
             }

@@ -112,7 +112,8 @@ public partial class PrompterView : UserControl
             e.PropertyName == nameof(PrompterViewModel.FontFamily) ||
             e.PropertyName == nameof(PrompterViewModel.TextColor) ||
             e.PropertyName == nameof(PrompterViewModel.IsBold) ||
-            e.PropertyName == nameof(PrompterViewModel.LinesCount))
+            e.PropertyName == nameof(PrompterViewModel.LinesCount) ||
+            e.PropertyName == nameof(PrompterViewModel.BlockSeparator))
         {
             RenderPreview();
         }

@@ -103,12 +103,18 @@ public sealed class PrompterViewModelTests : IDisposable
 
         _vm.ScrollOffset = 650;
         Assert.Equal(1, _vm.CurrentBlockIndex);
+    }
 
-        _vm.RawText = "One\n****\n[MARKER: Two] Second\n****\nThird";
-        Assert.Equal(3, _vm.Fragments.Count);
-        Assert.Equal("Two", Assert.Single(_vm.Markers).Name);
-        _vm.GoToMarkerCommand.Execute("Two");
-        Assert.Equal(300, _vm.ScrollOffset);
+    [Theory]
+    [InlineData("One\n****\n[marker: Outro] Second\n****\nThird", "Outro", 100)]
+    [InlineData("****\nOne\n****\nTwo\n****\n[MARKER: Close] Three", "Close", 300)]
+    public void GoToMarker_MovesToTheBlockAsTheViewsCountIt(string text, string marker, double expected)
+    {
+        _vm.RawText = text;
+        _vm.BlockOffsets = new[] { 0.0, 100, 200, 300 };
+        Assert.Equal(marker, Assert.Single(_vm.Markers).Name);
+        _vm.GoToMarkerCommand.Execute(marker);
+        Assert.Equal(expected, _vm.ScrollOffset);
     }
 
     [Theory]

@@ -130,19 +130,19 @@ namespace Lantanix.Prompter.UI
                     : 5555;
                 
                 tcpServer.Start(port, settings.Integration.TcpServer.Password);
-                
-                // Подписываемся на команды от TCP клиентов
-                var prompterVm = _serviceProvider?.GetService<PrompterViewModel>();
-                var outputVm = _serviceProvider?.GetService<OutputWindowViewModel>();
-                
-                tcpServer.CommandReceived += (s, cmd) =>
-                {
-                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
-                    {
-                        HandleTcpCommand(cmd, prompterVm, outputVm, tcpServer);
-                    });
-                };
             }
+
+            // Подписываемся на команды от TCP клиентов, также для сервера, включённого позже в настройках
+            var prompterVm = _serviceProvider?.GetService<PrompterViewModel>();
+            var outputVm = _serviceProvider?.GetService<OutputWindowViewModel>();
+
+            tcpServer.CommandReceived += (s, cmd) =>
+            {
+                System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                {
+                    HandleTcpCommand(cmd, prompterVm, outputVm, tcpServer);
+                });
+            };
         }
         
         private void HandleTcpCommand(string command, PrompterViewModel? prompter, 
@@ -265,7 +265,10 @@ namespace Lantanix.Prompter.UI
             if (activationVm == null) return !isRequired;
             
             var activationWindow = new ActivationWindow(activationVm);
+            // The dialog is the only window yet: closing it must not end the application.
+            ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
             var result = activationWindow.ShowDialog();
+            ShutdownMode = System.Windows.ShutdownMode.OnLastWindowClose;
             
             // Разрешаем запуск если активировал ИЛИ продолжил как пробный пользователь
             return result == true && (activationWindow.IsActivated || activationWindow.ContinuedAsTrial);

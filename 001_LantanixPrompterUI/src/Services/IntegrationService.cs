@@ -57,20 +57,29 @@ namespace Lantanix.Prompter.UI.Services
                 DateFormatString = "yyyy-MM-ddTHH:mm:ssZ"
             };
             LoadSettings();
-        }
 
-        private void LoadSettings()
-        {
-            var appSettings = _settingsService.Load();
-            _settings = appSettings.Integration ?? new IntegrationSettings();
-
+            // HttpClient takes a timeout only before its first request, so a new one applies at the next start.
             if (_settings.Webhook != null && _settings.Webhook.TimeoutMs > 0)
             {
                 _httpClient.Timeout = TimeSpan.FromMilliseconds(_settings.Webhook.TimeoutMs);
             }
         }
 
-        public void ReloadSettings() => LoadSettings();
+        private void LoadSettings()
+        {
+            var appSettings = _settingsService.Load();
+            _settings = appSettings.Integration ?? new IntegrationSettings();
+        }
+
+        /// <summary>
+        /// Reads the saved settings again and restarts the TCP server with them (stopped when it is off).
+        /// </summary>
+        public void ReloadSettings()
+        {
+            LoadSettings();
+            _ = StopTcpServerAsync();
+            if (_settings.TcpServer?.IsEnabled == true) _ = StartTcpServerAsync(_settings.TcpServer.Port);
+        }
 
         public Task StartTcpServerAsync(int port)
         {
@@ -100,7 +109,8 @@ namespace Lantanix.Prompter.UI.Services
             if (IsEnabled && _settings.Webhook.EnabledEvents.Contains(IntegrationEventType.SessionEnded))
             {
                 var evt = CreateBaseEvent(IntegrationEventType.SessionEnded, "session.ended");
-                _ = SendEventAsync(evt);
+                // On exit the HttpClient is disposed next: wait a little for this last send, off the UI context.
+                Task.Run(() => SendEventAsync(evt)).Wait(TimeSpan.FromSeconds(3));
             }
             _sessionId = null;
         }

@@ -146,6 +146,29 @@ public class IntegrationServiceTests : IDisposable
         Assert.Equal(2, _requests.Count);
     }
 
+    [Fact]
+    public async Task ReloadSettings_AfterARequest_DoesNotThrow()
+    {
+        using var service = CreateService(w => w.TimeoutMs = 5000);
+        await service.SendPrompterStartedAsync(new PrompterState(), new BlockInfo { Text = "one" });
+
+        service.ReloadSettings();
+
+        Assert.Single(_requests);
+    }
+
+    [Fact]
+    public void EndSession_SendsSessionEnded_BeforeTheServiceIsDisposed()
+    {
+        var service = CreateService(w => w.EnabledEvents = new HashSet<IntegrationEventType> { IntegrationEventType.SessionEnded });
+        service.StartSession();
+
+        service.EndSession();
+        service.Dispose();
+
+        Assert.Equal("session.ended", (string?)JObject.Parse(Assert.Single(_requests).Body)["event"]);
+    }
+
     public void Dispose()
     {
         _listener.Close();

@@ -14,6 +14,7 @@ namespace Lantanix.Prompter.Tests.UI;
 /// <summary>
 /// Remote control as App uses it: TcpServerService on a free port, loopback clients, one line per command.
 /// </summary>
+[Collection(AppDataCollection.Name)]
 public class TcpServerServiceTests : IDisposable
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
@@ -117,6 +118,27 @@ public class TcpServerServiceTests : IDisposable
 
         Assert.False(other.IsRunning);
         Assert.True(_server.IsRunning);
+    }
+
+    [Fact]
+    public void SavedSettings_RestartTheServerThroughTheIntegrationService()
+    {
+        using var data = new AppDataFolder();
+        var settingsService = new JsonSettingsService();
+        using var integration = new IntegrationService(settingsService, _server);
+        var tcp = settingsService.Load().Integration.TcpServer;
+        (tcp.IsEnabled, tcp.Port, tcp.Password) = (true, _port, "pw");
+
+        integration.ReloadSettings();
+        using (var client = new Client(_port))
+        {
+            client.Send("AUTH pw");
+            Assert.Equal("OK", client.Read());
+        }
+
+        tcp.IsEnabled = false;
+        integration.ReloadSettings();
+        Assert.False(_server.IsRunning);
     }
 
     public void Dispose() => _server.Stop();

@@ -265,7 +265,7 @@ namespace Lantanix.Prompter.UI
             if (activationVm == null) return !isRequired;
             
             var activationWindow = new ActivationWindow(activationVm);
-            // The dialog is the only window yet: closing it must not end the application.
+            // Окно активации пока единственное: его закрытие не должно завершать приложение
             ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
             var result = activationWindow.ShowDialog();
             ShutdownMode = System.Windows.ShutdownMode.OnLastWindowClose;

@@ -63,7 +63,7 @@ namespace ObvoRio.Updates
                     {
                         await _tick(ct).ConfigureAwait(false);
                     }
-                    catch (Exception ex) when (!(ex is OperationCanceledException))
+                    catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
                     {
                         _log("Periodic update check failed: " + ex.Message, ex);
                     }

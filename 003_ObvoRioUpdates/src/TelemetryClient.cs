@@ -24,7 +24,7 @@ namespace ObvoRio.Updates
         /// <summary>Optional license identifier sent with each batch.</summary>
         public Func<string> License { get; set; } = () => null;
         public Func<string> Locale { get; set; } = () => "en";
-        public Func<bool> Enabled { get; set; } = () => true;
+        public Func<bool> Enabled { get; set; } = () => false;
         public string QueuePath { get; set; } = "";
         public HttpMessageHandler Handler { get; set; }
         public Action<string, Exception> Log { get; set; } = (_, __) => { };

@@ -59,7 +59,13 @@ public class AdvertisingService : IAdvertisingService
         {
             Interval = TimeSpan.FromMinutes(10)
         };
-        _configRefreshTimer.Tick += async (_, _) => await LoadConfigAsync();
+        _configRefreshTimer.Tick += async (_, _) =>
+        {
+            await LoadConfigAsync();
+            // A start-up load that found nothing left the rotation stopped; a refresh with items starts it.
+            if (!_tickerTimer!.IsEnabled) StartTicker();
+            if (!_bannerTimer!.IsEnabled) StartBanners();
+        };
     }
 
     /// <summary>
@@ -74,9 +80,10 @@ public class AdvertisingService : IAdvertisingService
             try
             {
                 var json = await _httpClient.GetStringAsync(sources[i].ConfigUrl);
-                _config = JsonConvert.DeserializeObject<AdvertisingConfig>(json);
-                if (_config != null && ((_config.Ticker?.Count > 0) || (_config.Banners?.Count > 0)))
+                var config = JsonConvert.DeserializeObject<AdvertisingConfig>(json);
+                if (config != null && ((config.Ticker?.Count > 0) || (config.Banners?.Count > 0)))
                 {
+                    _config = config;
                     NormalizeLinks(_config);
                     _activeConfigUrlIndex = i;
 
@@ -93,7 +100,8 @@ public class AdvertisingService : IAdvertisingService
             }
         }
 
-        _config = new AdvertisingConfig();
+        // No source gave items: a refresh keeps the config already shown.
+        _config ??= new AdvertisingConfig();
         return _config;
     }
 

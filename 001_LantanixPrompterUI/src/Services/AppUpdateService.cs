@@ -194,7 +194,8 @@ public sealed class AppUpdateService : IDisposable
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            if (ex is InvalidDataException or System.Security.Cryptography.CryptographicException)
+            bool unverified = ex is InvalidDataException or System.Security.Cryptography.CryptographicException;
+            if (unverified)
             {
                 AppLog.Error("Update", "The downloaded update did not verify", ex);
             }
@@ -203,7 +204,7 @@ public sealed class AppUpdateService : IDisposable
                 AppLog.Warning("Update", "The update could not be downloaded", ex);
             }
 
-            _telemetry?.Track("download_failed", offer.Version.ToString(), "network");
+            _telemetry?.Track("download_failed", offer.Version.ToString(), unverified ? "verification" : "network");
             return false;
         }
     }

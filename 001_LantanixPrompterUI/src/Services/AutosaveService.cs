@@ -85,7 +85,6 @@ public class AutosaveService : IAutosaveService, IDisposable
             if (!string.IsNullOrEmpty(text) && text != _lastSavedText)
             {
                 Save(text);
-                _lastSavedText = text;
             }
         }
         catch (Exception ex)

@@ -142,7 +142,7 @@ namespace Lantanix.Prompter.UI.Services
             }
 
             int attempts = 0;
-            int maxAttempts = webhook.RetryOnFailure ? webhook.MaxRetries : 1;
+            int maxAttempts = webhook.RetryOnFailure ? webhook.MaxRetries + 1 : 1;
 
             while (attempts < maxAttempts)
             {

@@ -49,9 +49,10 @@ public class LocalizationService : ILocalizationService
 
         // Читаємо збережену мову з налаштувань і встановлюємо її без збереження назад
         var settings = _settingsService.Load();
-        // An empty saved value falls back to the UI culture; for example, a German UI gives "uk"
-        // through GetSystemLanguage.
-        var savedLanguage = string.IsNullOrEmpty(settings.Language) ? GetSystemLanguage() : settings.Language;
+        // An empty or unsupported saved value falls back to the UI culture; for example, a German
+        // UI gives "uk" through GetSystemLanguage.
+        var savedLanguage = string.IsNullOrEmpty(settings.Language) || !LanguageFiles.ContainsKey(settings.Language)
+            ? GetSystemLanguage() : settings.Language;
         SetLanguageInternal(savedLanguage, saveToSettings: false);
     }
 

@@ -80,6 +80,9 @@ public class MonitorService : IMonitorService
         // Read again on every call, so screens that were added or removed show up; index i is a
         // position in this array, not a stable ID.
         var screens = ScreenInfo.AllScreens;
+        // Screen reports physical pixels; WPF places windows in units of 1/96 inch, so the
+        // bounds are scaled by the system DPI (at 150 % a 1920-pixel screen is 1280 units wide).
+        double scale = SystemParameters.PrimaryScreenWidth / SystemInformation.PrimaryMonitorSize.Width;
 
         for (int i = 0; i < screens.Length; i++)
         {
@@ -91,15 +94,15 @@ public class MonitorService : IMonitorService
                 Index = i,
                 Name = $"Monitor {i + 1}" + (screen.Primary ? " (Primary)" : ""),
                 Bounds = new System.Windows.Rect(
-                    screen.Bounds.X,
-                    screen.Bounds.Y,
-                    screen.Bounds.Width,
-                    screen.Bounds.Height),
+                    screen.Bounds.X * scale,
+                    screen.Bounds.Y * scale,
+                    screen.Bounds.Width * scale,
+                    screen.Bounds.Height * scale),
                 WorkingArea = new System.Windows.Rect(
-                    screen.WorkingArea.X,
-                    screen.WorkingArea.Y,
-                    screen.WorkingArea.Width,
-                    screen.WorkingArea.Height),
+                    screen.WorkingArea.X * scale,
+                    screen.WorkingArea.Y * scale,
+                    screen.WorkingArea.Width * scale,
+                    screen.WorkingArea.Height * scale),
                 IsPrimary = screen.Primary
             });
         }

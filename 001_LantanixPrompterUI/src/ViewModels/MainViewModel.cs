@@ -483,18 +483,17 @@ namespace Lantanix.Prompter.UI.ViewModels
 
         partial void OnIsDarkThemeChanged(bool value)
         {
+            // IsLightTheme has no backing field, so its binding is refreshed by hand whenever
+            // IsDarkTheme changes, also while settings load.
+            OnPropertyChanged(nameof(IsLightTheme));
             if (_isInitializing)
             {
                 return;
             }
 
-            // With no theme service registered the theme is not applied, but IsLightTheme is still
-            // notified below.
+            // With no theme service registered the theme is not applied.
             var themeService = ServiceLocator.GetService<IThemeService>();
             themeService?.SetTheme(value ? "Dark" : "Light");
-            // IsLightTheme has no backing field, so its binding is refreshed by hand whenever
-            // IsDarkTheme changes.
-            OnPropertyChanged(nameof(IsLightTheme));
         }
 
         partial void OnSelectedLanguageChanged(LanguageOption value)

@@ -76,6 +76,8 @@ public partial class PrompterView : UserControl
     {
         if (DataContext is PrompterViewModel oldVm)
         {
+            // OnDataContextChanged may have subscribed already: keep a single subscription.
+            oldVm.PropertyChanged -= OnViewModelPropertyChanged;
             oldVm.PropertyChanged += OnViewModelPropertyChanged;
         }
 

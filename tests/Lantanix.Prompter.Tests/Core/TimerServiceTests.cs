@@ -43,6 +43,17 @@ public class TimerServiceTests
         Assert.Equal(TimerColorState.Normal, timer.ColorState);
     }
 
+    [Fact]
+    public void Start_WhileRunning_CountsDownFromTheNewDuration()
+    {
+        using var timer = new TimerService();
+        timer.Start(Countdown(300));
+
+        timer.Start(Countdown(60));
+
+        Assert.InRange(timer.CurrentValue, TimeSpan.FromSeconds(55), TimeSpan.FromMinutes(1));
+    }
+
     [Theory]
     [InlineData(121, TimerColorState.Normal)]
     [InlineData(119, TimerColorState.Warning)]

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Threading;
 using Lantanix.Prompter.UI.Services;
 using Xunit;
 
@@ -24,6 +26,24 @@ public class AutosaveServiceTests
         autosave.Clear();
         Assert.False(autosave.HasAutosave);
         Assert.Equal(string.Empty, autosave.Load());
+    }
+
+    [Fact]
+    public void TimerSave_AfterAFailedWrite_IsRetried()
+    {
+        using var data = new AppDataFolder();
+        using var autosave = new AutosaveService();
+        Directory.CreateDirectory(autosave.AutosavePath); // a folder in the file's place: the write fails
+        int reads = 0;
+        using var saved = new ManualResetEventSlim();
+        autosave.AutosaveCompleted += (_, _) => saved.Set();
+
+        autosave.Start(() => { Interlocked.Increment(ref reads); return "unchanged text"; }, intervalSeconds: 1);
+        Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref reads) >= 2, TimeSpan.FromSeconds(5)));
+        Directory.Delete(autosave.AutosavePath);
+
+        Assert.True(saved.Wait(TimeSpan.FromSeconds(5)));
+        Assert.Equal("unchanged text", autosave.Load());
     }
 
     [Fact]

@@ -27,6 +27,20 @@ public class UpdateClientTests
     }
 
     [Fact]
+    public async Task PeriodicCheck_logs_a_tick_that_timed_out()
+    {
+        var logged = new TaskCompletionSource<Exception>();
+        using var check = new PeriodicCheck(_ => throw new TaskCanceledException("timed out"), (_, ex) => logged.TrySetResult(ex))
+        {
+            InitialDelay = TimeSpan.Zero
+        };
+
+        check.Start();
+
+        Assert.IsType<TaskCanceledException>(await logged.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
     public async Task CheckAsync_without_a_newer_release_offers_nothing()
     {
         using var registry = new TestRegistry();

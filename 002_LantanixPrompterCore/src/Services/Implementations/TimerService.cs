@@ -43,6 +43,8 @@ namespace Lantanix.Prompter.Core.Services.Implementations
                 return;
             }
 
+            // A restart while running takes the new settings' start value, as a first start does.
+            IsRunning = false;
             this.UpdateSettings(settings);
             _stopwatch.Restart();
             IsRunning = true;
@@ -188,6 +190,8 @@ namespace Lantanix.Prompter.Core.Services.Implementations
             TimeSpan target = _settings.TargetTime;
 
             TimeSpan remaining = target - now;
+            // A target more than 12 hours behind is taken as the next day's (22:00 to 01:00 is 3 hours).
+            if (remaining < TimeSpan.FromHours(-12)) remaining += TimeSpan.FromDays(1);
             return remaining;
         }
 

@@ -62,8 +62,7 @@ namespace ObvoRio.Updates
                 bool include;
                 if (pinned != null)
                 {
-                    var capVisible = version <= pinned && (version == pinned || !policy.IsBlocked(version));
-                    include = capVisible;
+                    include = version <= pinned && (version == pinned || !policy.IsBlocked(version));
                 }
                 else if (floor != null && current != null && floor < current)
                 {

@@ -39,15 +39,15 @@ namespace ObvoRio.Updates
         public const int MaxQueue = 500;
         public const int BatchSize = 50;
 
-        private readonly TelemetryOptions _o;
+        private readonly TelemetryOptions _options;
         private readonly HttpClient _http;
         private readonly object _gate = new object();
         private List<TelemetryEvent> _queue;
 
         public TelemetryClient(TelemetryOptions options)
         {
-            _o = options ?? throw new ArgumentNullException(nameof(options));
-            _http = _o.Handler != null ? new HttpClient(_o.Handler, false) : new HttpClient();
+            _options = options ?? throw new ArgumentNullException(nameof(options));
+            _http = _options.Handler != null ? new HttpClient(_options.Handler, false) : new HttpClient();
             _http.Timeout = TimeSpan.FromSeconds(15);
             _queue = LoadQueue();
         }
@@ -58,10 +58,10 @@ namespace ObvoRio.Updates
         /// consent.</summary>
         public void Track(string type, string target = null, string code = null)
         {
-            if (!_o.Enabled()) return;
+            if (!_options.Enabled()) return;
             lock (_gate)
             {
-                _queue.Add(new TelemetryEvent { Type = type, Ts = _o.Clock(), Target = target, Code = code });
+                _queue.Add(new TelemetryEvent { Type = type, Ts = _options.Clock(), Target = target, Code = code });
                 if (_queue.Count > MaxQueue) _queue.RemoveRange(0, _queue.Count - MaxQueue);
                 SaveQueue();
             }
@@ -70,7 +70,7 @@ namespace ObvoRio.Updates
         /// <summary>At most one heartbeat per 24 hours.</summary>
         public void TrackHeartbeatIfDue(UpdateStateStore state)
         {
-            var now = _o.Clock();
+            var now = _options.Clock();
             var s = state.Load();
             if (s.LastHeartbeatUtc.HasValue && now - s.LastHeartbeatUtc.Value < TimeSpan.FromHours(24))
                 return;
@@ -98,7 +98,7 @@ namespace ObvoRio.Updates
         /// server errors and throttling keep the queue for the next tick.</summary>
         public async Task FlushAsync(System.Threading.CancellationToken ct = default(System.Threading.CancellationToken))
         {
-            if (!_o.Enabled())
+            if (!_options.Enabled())
             {
                 lock (_gate) { _queue.Clear(); SaveQueue(); }
                 return;
@@ -111,26 +111,26 @@ namespace ObvoRio.Updates
 
                 var batchBody = new TelemetryBatch
                 {
-                    Product = _o.Product,
-                    InstallId = _o.InstallId,
-                    Version = _o.Version,
-                    Channel = _o.Channel,
+                    Product = _options.Product,
+                    InstallId = _options.InstallId,
+                    Version = _options.Version,
+                    Channel = _options.Channel,
                     Os = RuntimeInformation.OSDescription.Trim(),
                     Arch = RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(),
-                    Locale = UpdatePolicy.NormalizeLocale(_o.Locale()),
-                    License = _o.License(),
+                    Locale = UpdatePolicy.NormalizeLocale(_options.Locale()),
+                    License = _options.License(),
                     Events = batch
                 };
                 try
                 {
                     using (var content = new StringContent(
                         JsonConvert.SerializeObject(batchBody), System.Text.Encoding.UTF8, "application/json"))
-                    using (var response = await _http.PostAsync(_o.Endpoint, content, ct).ConfigureAwait(false))
+                    using (var response = await _http.PostAsync(_options.Endpoint, content, ct).ConfigureAwait(false))
                     {
                         var status = (int)response.StatusCode;
                         if (!response.IsSuccessStatusCode && (status < 400 || status >= 500 || status == 429))
                         {
-                            _o.Log(string.Format("Statistics upload deferred: HTTP {0}", status), null);
+                            _options.Log(string.Format("Statistics upload deferred: HTTP {0}", status), null);
                             return;
                         }
                     }
@@ -138,7 +138,7 @@ namespace ObvoRio.Updates
                 catch (Exception ex) when (ex is HttpRequestException || ex is System.Threading.Tasks.TaskCanceledException)
                 {
                     if (ct.IsCancellationRequested) throw;
-                    _o.Log("Statistics upload deferred: " + ex.Message, ex);
+                    _options.Log("Statistics upload deferred: " + ex.Message, ex);
                     return;
                 }
                 lock (_gate)
@@ -153,9 +153,9 @@ namespace ObvoRio.Updates
         {
             try
             {
-                if (!string.IsNullOrEmpty(_o.QueuePath) && File.Exists(_o.QueuePath))
+                if (!string.IsNullOrEmpty(_options.QueuePath) && File.Exists(_options.QueuePath))
                     return JsonConvert.DeserializeObject<List<TelemetryEvent>>(
-                        File.ReadAllText(_o.QueuePath, System.Text.Encoding.UTF8)) ?? new List<TelemetryEvent>();
+                        File.ReadAllText(_options.QueuePath, System.Text.Encoding.UTF8)) ?? new List<TelemetryEvent>();
             }
             catch (Exception ex) when (ex is IOException || ex is JsonException || ex is UnauthorizedAccessException) { }
             return new List<TelemetryEvent>();
@@ -163,12 +163,12 @@ namespace ObvoRio.Updates
 
         private void SaveQueue()
         {
-            if (string.IsNullOrEmpty(_o.QueuePath)) return;
+            if (string.IsNullOrEmpty(_options.QueuePath)) return;
             try
             {
-                var dir = Path.GetDirectoryName(_o.QueuePath);
+                var dir = Path.GetDirectoryName(_options.QueuePath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(_o.QueuePath, JsonConvert.SerializeObject(_queue),
+                File.WriteAllText(_options.QueuePath, JsonConvert.SerializeObject(_queue),
                     new System.Text.UTF8Encoding(false));
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { }

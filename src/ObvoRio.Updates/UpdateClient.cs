@@ -12,67 +12,67 @@ namespace ObvoRio.Updates
     /// </summary>
     public sealed class UpdateClient
     {
-        private readonly UpdateClientOptions _o;
+        private readonly UpdateClientOptions _options;
         private readonly SignedWebSource _source;
         private readonly UpdateManager _manager;
 
         public UpdateClient(UpdateClientOptions options)
         {
-            _o = options ?? throw new ArgumentNullException(nameof(options));
-            if (_o.State == null) throw new ArgumentException("The options need a state store.", nameof(options));
+            _options = options ?? throw new ArgumentNullException(nameof(options));
+            if (_options.State == null) throw new ArgumentException("The options need a state store.", nameof(options));
             _source = new SignedWebSource(
-                _o.BaseUrl, _o.Product, _o.Channel, _o.Keys, _o.InstallId ?? "", _o.State, _o.CurrentVersion, _o.Downloader);
+                _options.BaseUrl, _options.Product, _options.Channel, _options.Keys, _options.InstallId ?? "", _options.State, _options.CurrentVersion, _options.Downloader);
             // Downgrades are allowed here; CheckAsync keeps one only when the
             // signed policy asks this installation to step back.
-            _manager = _o.ManagerFactory(_source, new UpdateOptions
+            _manager = _options.ManagerFactory(_source, new UpdateOptions
             {
-                ExplicitChannel = _o.Channel,
+                ExplicitChannel = _options.Channel,
                 AllowVersionDowngrade = true
             });
         }
 
         /// <summary>The current local state, read from the store.</summary>
-        public UpdateState State => _o.State.Load();
+        public UpdateState State => _options.State.Load();
 
         /// <summary>Reloads the signed policy and asks the feed for a newer
         /// (or a rolled-back) release. Records the attempt; failures are
         /// logged and thrown.</summary>
         public async Task<UpdateOffer> CheckAsync(CancellationToken ct = default(CancellationToken))
         {
-            var attempt = _o.Clock();
+            var attempt = _options.Clock();
             try
             {
                 ct.ThrowIfCancellationRequested();
                 await _source.LoadPolicyAsync().ConfigureAwait(false);
                 var info = await _manager.CheckForUpdatesAsync().ConfigureAwait(false);
                 if (info != null && info.IsDowngrade
-                    && !FeedFilter.RequestsDowngrade(_source.Policy, _o.InstallId, _o.CurrentVersion ?? _manager.CurrentVersion))
+                    && !FeedFilter.RequestsDowngrade(_source.Policy, _options.InstallId, _options.CurrentVersion ?? _manager.CurrentVersion))
                     info = null;
                 ct.ThrowIfCancellationRequested();
-                _o.State.Update(s =>
+                _options.State.Update(s =>
                 {
-                    s.LastSuccessfulCheckUtc = _o.Clock();
+                    s.LastSuccessfulCheckUtc = _options.Clock();
                     s.FirstFailedCheckUtc = null;
                 });
                 return info == null ? null : new UpdateOffer(info, _manager);
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
             {
-                _o.State.Update(s => s.FirstFailedCheckUtc = s.FirstFailedCheckUtc ?? attempt);
-                _o.Log("Update check failed: " + ex.Message, ex);
+                _options.State.Update(s => s.FirstFailedCheckUtc = s.FirstFailedCheckUtc ?? attempt);
+                _options.Log("Update check failed: " + ex.Message, ex);
                 throw;
             }
         }
 
         /// <summary>No prompt until <see cref="UpdateClientOptions.RemindLaterDelay"/> has passed.</summary>
         public void RemindLater()
-            => _o.State.Update(s => s.RemindAfterUtc = _o.Clock() + _o.RemindLaterDelay);
+            => _options.State.Update(s => s.RemindAfterUtc = _options.Clock() + _options.RemindLaterDelay);
 
         /// <summary>No prompt for this version again.</summary>
         public void SkipVersion(UpdateOffer offer)
         {
             if (offer == null) throw new ArgumentNullException(nameof(offer));
-            _o.State.Update(s => s.SkippedVersion = offer.Version.ToString());
+            _options.State.Update(s => s.SkippedVersion = offer.Version.ToString());
         }
 
         /// <summary>Downloads the offered release; progress 0-100.</summary>
@@ -87,7 +87,7 @@ namespace ObvoRio.Updates
         public bool IsChecksFailingFor(TimeSpan span)
         {
             var since = State.FirstFailedCheckUtc;
-            return since.HasValue && _o.Clock() - since.Value > span;
+            return since.HasValue && _options.Clock() - since.Value > span;
         }
     }
 

@@ -74,11 +74,11 @@ public partial class PrompterView : UserControl
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        if (DataContext is PrompterViewModel oldVm)
+        if (DataContext is PrompterViewModel vm)
         {
             // OnDataContextChanged may have subscribed already: keep a single subscription.
-            oldVm.PropertyChanged -= OnViewModelPropertyChanged;
-            oldVm.PropertyChanged += OnViewModelPropertyChanged;
+            vm.PropertyChanged -= OnViewModelPropertyChanged;
+            vm.PropertyChanged += OnViewModelPropertyChanged;
         }
 
         PreviewCanvas.SizeChanged += OnPreviewCanvasSizeChanged;
@@ -98,9 +98,9 @@ public partial class PrompterView : UserControl
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
-        if (DataContext is PrompterViewModel oldVm)
+        if (DataContext is PrompterViewModel vm)
         {
-            oldVm.PropertyChanged -= OnViewModelPropertyChanged;
+            vm.PropertyChanged -= OnViewModelPropertyChanged;
         }
 
         PreviewCanvas.SizeChanged -= OnPreviewCanvasSizeChanged;
@@ -206,13 +206,13 @@ public partial class PrompterView : UserControl
                 };
                 sepBlock.Measure(new Size(sepBlock.Width, double.PositiveInfinity));
                 var height = sepBlock.DesiredSize.Height;
-                var realHeight2 = scale > 0 ? height / scale : height;
+                var separatorRealHeight = scale > 0 ? height / scale : height;
 
                 Canvas.SetLeft(sepBlock, 10);
                 Canvas.SetTop(sepBlock, totalHeight * scale);
                 _ = ScrollPreviewCanvas.Children.Add(sepBlock);
 
-                totalHeight += Math.Max(lineHeight, realHeight2);
+                totalHeight += Math.Max(lineHeight, separatorRealHeight);
                 offsets.Add(totalHeight);
             }
             else

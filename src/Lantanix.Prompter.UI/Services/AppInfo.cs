@@ -18,9 +18,9 @@ public static class AppInfo
 
         if (assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion is { Length: > 0 } info)
         {
-            int suffix = info.IndexOf('+');
+            int plusIndex = info.IndexOf('+');
 
-            return suffix > 0 ? info.Substring(0, suffix) : info;
+            return plusIndex > 0 ? info.Substring(0, plusIndex) : info;
         }
 
         Version? version = assembly.GetName().Version;

@@ -31,19 +31,19 @@ namespace Lantanix.Prompter.UI.Services
             if (string.IsNullOrWhiteSpace(name))
                 return Key.None;
 
-            var n = name.Trim();
+            var trimmed = name.Trim();
 
-            if (FriendlyNames.TryGetValue(n, out var friendly))
+            if (FriendlyNames.TryGetValue(trimmed, out var friendly))
                 return friendly;
 
             // Numeric text that is not one of the names above would otherwise be
             // accepted by Enum.TryParse as a raw enum value; reject it.
-            if (char.IsDigit(n[0]) || n[0] == '-')
+            if (char.IsDigit(trimmed[0]) || trimmed[0] == '-')
                 return Key.None;
 
             // Every other named key (F1..F12, Space, PageUp, ...) is the WPF
             // enum name, so Enum.TryParse covers it when spelt correctly.
-            return System.Enum.TryParse(n, true, out Key parsed) ? parsed : Key.None;
+            return System.Enum.TryParse(trimmed, true, out Key parsed) ? parsed : Key.None;
         }
 
         /// <summary>

@@ -105,8 +105,8 @@ namespace Lantanix.Prompter.UI.Services
 
         private string GetSystemLanguage()
         {
-            var culture = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-            return culture switch
+            var twoLetter = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+            return twoLetter switch
             {
                 "ru" => "ru",
                 "uk" => "uk",

@@ -51,9 +51,9 @@ public class LocalizationService : ILocalizationService
         var settings = _settingsService.Load();
         // An empty or unsupported saved value falls back to the UI culture; for example, a German
         // UI gives "uk" through GetSystemLanguage.
-        var savedLanguage = string.IsNullOrEmpty(settings.Language) || !LanguageFiles.ContainsKey(settings.Language)
+        var startupLanguage = string.IsNullOrEmpty(settings.Language) || !LanguageFiles.ContainsKey(settings.Language)
             ? GetSystemLanguage() : settings.Language;
-        SetLanguageInternal(savedLanguage, saveToSettings: false);
+        SetLanguageInternal(startupLanguage, saveToSettings: false);
     }
 
     /// <summary>

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Forms;
-using ScreenInfo = System.Windows.Forms.Screen;
 
 namespace Lantanix.Prompter.UI.Services;
 
@@ -79,7 +78,7 @@ public class MonitorService : IMonitorService
         var monitors = new List<MonitorInfo>();
         // Read again on every call, so screens that were added or removed show up; index i is a
         // position in this array, not a stable ID.
-        var screens = ScreenInfo.AllScreens;
+        var screens = Screen.AllScreens;
         // Screen reports physical pixels; WPF places windows in units of 1/96 inch, so the
         // bounds are scaled by the system DPI (at 150 % a 1920-pixel screen is 1280 units wide).
         double scale = SystemParameters.PrimaryScreenWidth / SystemInformation.PrimaryMonitorSize.Width;
